@@ -1,0 +1,65 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using System.Xml.XPath;
+
+public static class XExtensions_IsHeader
+{
+    private static Regex headRx;
+
+    static XExtensions_IsHeader()
+    {
+        // Matches "h" plus a digit anywhere in the full name, namespace included, ignoring case.
+        headRx = new Regex("h\\d", RegexOptions.IgnoreCase); 
+    }
+
+    public static bool IsHeader(this XElement element)
+    {
+        return headRx.IsMatch(element.Name.ToString());
+    }
+
+    /// <summary>
+    /// Returns 0 for non-headings. Otherwise strips every h or H and parses the rest: "h3" gives 3.
+    /// Any other leftover characters make int.Parse throw.
+    /// </summary>
+    public static int HeaderLevel(this XElement element)
+    {
+        if (!element.IsHeader()) return 0;
+        var header = element.Name.LocalName;
+        header = header.Replace("h", "").Replace("H", "");
+        return int.Parse(header);
+    }
+}
+
+
+public static class XExtensions_RemoveNamespace
+{
+  /// <summary>
+  /// Only element names lose their namespace. Attribute names are untouched.
+  /// </summary>
+  public static void RemoveNamespace(this XElement element)
+   {
+       element.Name = element.Name.LocalName;
+       foreach (XElement child in element.Descendants())
+       {    child.Name = child.Name.LocalName;}
+   }
+}
+
+public static class XExtensions_StyleProperty
+{
+    
+    private static ExCSS.Parser parser= new ExCSS.Parser();
+    public static string StyleProperty(this XElement element,string property)
+   {
+       var styleSheet=(string)element.Attribute("style");
+       // The inline style is wrapped in a dummy rule so the stylesheet parser accepts it, e.g.
+       // "display:none" becomes ".meta{display:none}". Returns the first matching declaration's
+       // term, or null.
+       var style= parser.Parse(".meta{"+styleSheet+"}");
+
+        var sProperty= style.StyleRules.SelectMany(r=> r.Declarations ).Where(r=>r.Name==property).FirstOrDefault();
+        if(sProperty==null){return null;}
+        return sProperty.Term.ToString();
+    }
+}
