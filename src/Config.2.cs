@@ -2,15 +2,13 @@ using System;
 
 namespace DaisyImlxConverter
 {
-    public class Config
+    public partial class Config
     {
         public Config()
         {
         }
 
-        public static Boolean debug = false;
         public static FileTypeDetector.FileType filetype = FileTypeDetector.FileType.Unknown;
-        public static Boolean logging = false;
         public static Boolean unarchived = false;
     }
 }

@@ -9,8 +9,8 @@ namespace DaisyImlxConverter
 
     public static class EXCSSExtensions
     {
-        public static string GetPropertyValue(this StyleRule rule, string name)
-            => rule.Declarations.FirstOrDefault(d => d.Name == name).Term.ToString();
+        public static string GetPropertyValue(this IStyleRule rule, string name)
+            => rule.Style.GetPropertyValue(name);
     }
 
     public class MmlFile

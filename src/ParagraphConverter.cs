@@ -182,15 +182,15 @@ namespace DaisyImlxConverter
                         if (td.Attribute("style") != null)
                         {
                             string style = (string)td.Attribute("style");
-                            var parser = new ExCSS.Parser();
+                            var parser = new ExCSS.StylesheetParser();
                             // The inline style is wrapped in a dummy rule so ExCSS can parse it as
                             // a stylesheet; a text-align found there wins over the align
                             // attribute.
                             var nss = parser.Parse(".meta{" + style + "}");
-                            var align = nss.StyleRules.SelectMany(rule => rule.Declarations).FirstOrDefault(decl => decl.Name == "text-align");
+                            var align = nss.StyleRules.SelectMany(rule => rule.Style).FirstOrDefault(decl => decl.Name == "text-align");
                             if (align != null)
                             {
-                                cell.SetAttributeValue("horz_align", align.Term.ToString());
+                                cell.SetAttributeValue("horz_align", align.Value);
                             }
                         }
 
@@ -569,13 +569,13 @@ namespace DaisyImlxConverter
             var xdoc = p.contentFilepath;
 
             XDocument register = null;
-            StyleSheet sheet = null;
+            Stylesheet sheet = null;
             List<XElement> targetImageLayers = rp.Descendants().Where(tag => tag.Name.LocalName == "span" && (string)tag.Attribute("class") == "layer_group").ToList();
             if (targetImageLayers.Count() > 0)
             {
                 register = Common.LoadXMLSafely(xdoc);
                 var styleString = register.Descendants().Where(tag => tag.Name.LocalName == "style").FirstOrDefault().Value;
-                var parser = new ExCSS.Parser();
+                var parser = new ExCSS.StylesheetParser();
                 sheet = parser.Parse(styleString);
             }
 
@@ -586,7 +586,7 @@ namespace DaisyImlxConverter
                 string baseImageId = (string)baseImage.Attribute("id");
                 // The size comes from the stylesheet rule whose selector text is exactly "img#"
                 // plus the base image id; a missing rule or a non-px value throws.
-                var baseImageStyleRule = sheet.StyleRules.FirstOrDefault(rule => rule.Selector.ToString() == "img#" + baseImageId);
+                var baseImageStyleRule = sheet.StyleRules.FirstOrDefault(rule => rule.SelectorText == "img#" + baseImageId);
                 double width = double.Parse(baseImageStyleRule.GetPropertyValue("width").Replace("px", ""));
                 double height = double.Parse(baseImageStyleRule.GetPropertyValue("height").Replace("px", ""));
 
@@ -619,11 +619,11 @@ namespace DaisyImlxConverter
                 foreach(var xlayer in tp.Elements().Skip(1))
                 {
                     string layerAreaId = (string)xlayer.Attribute("id");
-                    var  layerAreaStyleRule = sheet.StyleRules.FirstOrDefault(rule => rule.Selector.ToString() == "span#" + layerAreaId);
+                    var  layerAreaStyleRule = sheet.StyleRules.FirstOrDefault(rule => rule.SelectorText == "span#" + layerAreaId);
 
                     XElement layerItemSpan = xlayer.Descendants().Where(tag => (string)tag.Attribute("class") == "layerItem").First();
                     string layerItemId = (string)layerItemSpan.Attribute("id");
-                    var layerItemStyleRule = sheet.StyleRules.FirstOrDefault(rule => rule.Selector.ToString() == "span#" + layerItemId);
+                    var layerItemStyleRule = sheet.StyleRules.FirstOrDefault(rule => rule.SelectorText == "span#" + layerItemId);
 
                     string top = layerAreaStyleRule.GetPropertyValue("top");
                     string left = layerAreaStyleRule.GetPropertyValue("left");

@@ -49,7 +49,7 @@ public static class XExtensions_RemoveNamespace
 public static class XExtensions_StyleProperty
 {
     
-    private static ExCSS.Parser parser= new ExCSS.Parser();
+    private static ExCSS.StylesheetParser parser= new ExCSS.StylesheetParser();
     public static string StyleProperty(this XElement element,string property)
    {
        var styleSheet=(string)element.Attribute("style");
@@ -58,8 +58,22 @@ public static class XExtensions_StyleProperty
        // term, or null.
        var style= parser.Parse(".meta{"+styleSheet+"}");
 
-        var sProperty= style.StyleRules.SelectMany(r=> r.Declarations ).Where(r=>r.Name==property).FirstOrDefault();
+        var sProperty= style.StyleRules.SelectMany(r=> r.Style ).Where(r=>r.Name==property).FirstOrDefault();
         if(sProperty==null){return null;}
-        return sProperty.Term.ToString();
+        return sProperty.Value;
+    }
+}
+
+public static class XExtensions_AbsoluteXPath
+{
+    /// <summary>
+    /// Local names only. The root is written without an index, every other step with its
+    /// position among same-named siblings, e.g. "/html/body[1]/p[2]".
+    /// </summary>
+    public static string AbsoluteXPath(this XElement element)
+    {
+        if (element.Parent == null) return "/" + element.Name.LocalName;
+        int index = element.ElementsBeforeSelf().Count(sibling => sibling.Name == element.Name) + 1;
+        return element.Parent.AbsoluteXPath() + "/" + element.Name.LocalName + "[" + index + "]";
     }
 }
