@@ -71,6 +71,8 @@ namespace DaisyImlxConverter
                      
                     // The last match's XPath must select an element in every file of the group, or
                     // imgTag.Parent throws.
+                    // The XPath has local names only, so an XHTML namespace is dropped first.
+                    doc.Root.RemoveNamespace();
                     var imgTag= doc.XPathSelectElement(candidate.xpath) ;
                     
                     var img= new Image(imgTag);
