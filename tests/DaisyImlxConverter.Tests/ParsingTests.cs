@@ -1,0 +1,33 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+namespace DaisyImlxConverter.Tests
+{
+    public class ParsingTests
+    {
+        [Theory]
+        [InlineData("npt=1.5s", 1.5)]
+        [InlineData("0:01:05.5", 65.5)]
+        [InlineData("1:02:03", 3723)]
+        public void ParsesClipTimes(string clip, double seconds)
+        {
+            Assert.Equal(seconds, SmilParser.parseClipTime(clip));
+        }
+
+        [Fact]
+        public void LoadsShiftJisHtmlWithDoctypeEntitiesAndLessThanInAttribute()
+        {
+            var path = Path.Combine(Books.NewFolder(), "c.html");
+            File.WriteAllText(path, "<?xml version=\"1.0\" encoding=\"Shift_JIS\"?>\n"
+                + "<!DOCTYPE html PUBLIC \"-//W3C//DTD XHTML 1.0 Transitional//EN\" \"http://www.w3.org/TR/xhtml1/DTD/xhtml1-transitional.dtd\">\n"
+                + "<html><body><p title=\"a<b\">日本語&nbsp;です</p></body></html>", Encoding.GetEncoding(932));
+
+            var p = Common.LoadXMLSafely(path).Descendants("p").Single();
+
+            Assert.Equal("日本語 です", p.Value);
+            Assert.Equal("a<b", (string)p.Attribute("title"));
+        }
+    }
+}
