@@ -23,6 +23,10 @@ namespace DaisyImlxConverter
                 if( DaisyValidator.ValidateWithPath(inputFile)){
                     return FileType.Daisy;
                 }
+                else if (new EpubValidator(new Container(inputFile)).validate())
+                {
+                    return FileType.Epub;
+                }
                 else  {
                     return FileType.Unknown;
                 }
