@@ -9,13 +9,14 @@ namespace DaisyImlxConverter.Tests
     public static class Program
     {
         /// <summary>
-        /// Runs the converter as the command line does and returns its exit code and console text.
+        /// Runs the converter as a new process of the command line does and returns its exit code and console text.
         /// </summary>
         public static int Run(out string output, params string[] args)
         {
             Config.debug = false;
             Config.logging = false;
             Logger.logfilePath = null;
+            EpubParagraphParser.parsedXpath.Clear();
             var console = Console.Out;
             var writer = new StringWriter();
             Console.SetOut(writer);
