@@ -38,19 +38,13 @@ namespace DaisyImlxConverter.Tests
             Assert.Equal(new[] { "a.mp3" }, Directory.GetFiles(Path.ChangeExtension(output, ".audio")).Select(Path.GetFileName));
         }
 
-        static Container Parsed(string book, out EpubNavigationParser navParser, out Navigation navigation)
-        {
-            var container = new Container(book);
-            new PackageParser { container = container }.parseManifest();
-            navParser = new EpubNavigationParser(container);
-            navigation = navParser.Parse();
-            return container;
-        }
-
         [Fact]
         public void VerifyNavigationAddsUnlistedSectionsWithAHeading()
         {
-            Parsed(Books.Epub(), out var navParser, out var navigation);
+            var container = new Container(Books.Epub());
+            new PackageParser { container = container }.parseManifest();
+            var navParser = new EpubNavigationParser(container);
+            var navigation = navParser.Parse();
 
             navParser.VerifyNavigation(ref navigation);
 
