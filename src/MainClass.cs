@@ -107,8 +107,12 @@ options:
 				alist.Remove("-l");
             }
 
-			// Flags are not removed anywhere else, so a -q given before the input path would be
-			// taken as the input.
+			if (alist.Contains("-q"))
+			{
+				// クワイエットモード: ポップアップは表示しないので、取り除くだけ
+				alist.Remove("-q");
+			}
+
 			inputPath = alist[0];
 			if (Path.GetFileName(inputPath) == "ncc.html")
 			{

@@ -25,8 +25,8 @@ namespace DaisyImlxConverter.Tests
                 (2, "第1節", "<h2 id=\"h\">第1節</h2>"),
                 (1, "第2章", "<h1 id=\"h\">第2章</h1>"));
             File.WriteAllBytes(Path.Combine(book, "pic.png"), Png);
-            var args = nccAsInput ? new[] { Path.Combine(book, "ncc.html") } : new[] { "-d", "-l", book, Path.Combine(Books.NewFolder(), "book.imlx") };
-            var output = nccAsInput ? Path.ChangeExtension(book, ".imlx") : args[3];
+            var args = nccAsInput ? new[] { Path.Combine(book, "ncc.html") } : new[] { "-q", "-d", "-l", book, Path.Combine(Books.NewFolder(), "book.imlx") };
+            var output = nccAsInput ? Path.ChangeExtension(book, ".imlx") : args[4];
 
             Assert.Equal(0, Program.Run(out _, args));
 
