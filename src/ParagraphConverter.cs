@@ -5,6 +5,7 @@ using System.Text;
 using System.Xml.Linq;
 using ExCSS;
 using System.IO;
+using System.Globalization;
 
 namespace DaisyImlxConverter
 {
@@ -587,8 +588,8 @@ namespace DaisyImlxConverter
                 // The size comes from the stylesheet rule whose selector text is exactly "img#"
                 // plus the base image id; a missing rule or a non-px value throws.
                 var baseImageStyleRule = sheet.StyleRules.FirstOrDefault(rule => rule.SelectorText == "img#" + baseImageId);
-                double width = double.Parse(baseImageStyleRule.GetPropertyValue("width").Replace("px", ""));
-                double height = double.Parse(baseImageStyleRule.GetPropertyValue("height").Replace("px", ""));
+                double width = double.Parse(baseImageStyleRule.GetPropertyValue("width").Replace("px", ""), CultureInfo.InvariantCulture);
+                double height = double.Parse(baseImageStyleRule.GetPropertyValue("height").Replace("px", ""), CultureInfo.InvariantCulture);
 
                 // Pixels are divided by 2.8346, which is points per millimetre, so 283.46px
                 // becomes "100.00mm".
@@ -602,8 +603,8 @@ namespace DaisyImlxConverter
                 xbase64.SetAttributeValue("src", (string)baseImage.Attribute("src"));
 
                 XElement layeredImg = new XElement("img", xbase64);
-                layeredImg.SetAttributeValue("width", width.ToString("F2") + "mm");
-                layeredImg.SetAttributeValue("height", height.ToString("F2") + "mm");
+                layeredImg.SetAttributeValue("width", width.ToString("F2", CultureInfo.InvariantCulture) + "mm");
+                layeredImg.SetAttributeValue("height", height.ToString("F2", CultureInfo.InvariantCulture) + "mm");
                 layeredImg.SetAttributeValue("filename", "");
                 layeredImg.SetAttributeValue("align", "middle");
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 
 using System.Xml.Linq;
 
@@ -73,7 +74,7 @@ namespace DaisyImlxConverter
 
         public String yomiString()
         {
-            return "%a{" + audioFileName() + ";" + begin + ";" + end + "}";
+            return "%a{" + audioFileName() + ";" + begin.ToString(CultureInfo.InvariantCulture) + ";" + end.ToString(CultureInfo.InvariantCulture) + "}";
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 
 using System.Xml.Linq;
 
@@ -20,18 +21,18 @@ namespace DaisyImlxConverter
             double sec = 0;
             String firstSec = clockedArray.First();
             firstSec = firstSec.Replace("s", "");
-            sec += double.Parse(firstSec);
+            sec += double.Parse(firstSec, CultureInfo.InvariantCulture);
 
             if (clockedArray.Count() > 1)
             {
                 var minStr = clockedArray[1];
-                sec += double.Parse(minStr) * 60;
+                sec += double.Parse(minStr, CultureInfo.InvariantCulture) * 60;
             }
 
             if (clockedArray.Count() > 2)
             {
                 var minHourSec = clockedArray[2];
-                sec += double.Parse(minHourSec) * 3600;
+                sec += double.Parse(minHourSec, CultureInfo.InvariantCulture) * 3600;
             }
 
             return sec;

@@ -1,7 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 
 namespace DaisyImlxConverter.Tests
 {
@@ -13,6 +15,23 @@ namespace DaisyImlxConverter.Tests
         public static string NewFolder()
         {
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        }
+
+        /// <summary>
+        /// Runs action under the culture name, such as "de-DE", which writes numbers with a decimal comma.
+        /// </summary>
+        public static void InCulture(string name, Action action)
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(name);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         public static string Write(string folder, string name, string text)

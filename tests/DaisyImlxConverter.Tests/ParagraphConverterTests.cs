@@ -71,6 +71,11 @@ namespace DaisyImlxConverter.Tests
         [Fact]
         public void ConvertsLayerImage()
         {
+            Books.InCulture("de-DE", ConvertLayerImage);
+        }
+
+        static void ConvertLayerImage()
+        {
             var book = Books.Daisy((1, "章", LayerImage("pic.png")));
             File.WriteAllBytes(Path.Combine(book, "pic.png"), new byte[] { 1, 2, 3 });
             var content = Path.Combine(book, "c1.html");

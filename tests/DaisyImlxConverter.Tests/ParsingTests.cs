@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Xml.Linq;
 using Xunit;
 
 namespace DaisyImlxConverter.Tests
@@ -14,6 +15,16 @@ namespace DaisyImlxConverter.Tests
         public void ParsesClipTimes(string clip, double seconds)
         {
             Assert.Equal(seconds, SmilParser.parseClipTime(clip));
+        }
+
+        [Fact]
+        public void ClipTimesAndReadingsKeepTheDecimalPointUnderACommaCulture()
+        {
+            Books.InCulture("de-DE", () =>
+            {
+                var par = SmilParser.ParsePar(XElement.Parse("<par><text src=\"c.html#a\"/><audio src=\"a.mp3\" clipBegin=\"0:01:05.5\" clipEnd=\"npt=66.25s\"/></par>"));
+                Assert.Equal("%a{a.mp3;65.5;66.25}", par.yomiString());
+            });
         }
 
         [Fact]
