@@ -34,13 +34,14 @@ namespace DaisyImlxConverter
 
         /// <summary>
         /// Escapes a stray &lt; or &gt; inside a tag, e.g. &lt;a title="x&lt;y"&gt; becomes &lt;a
-        /// title="x&amp;lt;y"&gt;.
+        /// title="x&amp;lt;y"&gt;. A &gt; is stray only inside a quoted attribute value, so the
+        /// tag's own closing bracket before text such as "1 &gt; 0" is kept.
         /// </summary>
         public static string ReplaceAttributeLtGt(string content)
         { 
              var adjRegex1= new Regex("(\\<[^\\>]*)<([^\\<]*\\>)");
              var adjContent=adjRegex1.Replace( content,"$1&lt;$2"); 
-             var adjRegex2= new Regex("(\\<[^\\>]*)>([^\\<]*\\>)");
+             var adjRegex2= new Regex("(\\<[^\\<\\>\"']*(?:(?:\"[^\"]*\"|'[^']*')[^\\<\\>\"']*)*(?:\"[^\"\\<\\>]*|'[^'\\<\\>]*))>([^\\<]*\\>)");
              adjContent=adjRegex2.Replace(adjContent ,"$1&gt;$2");
              return adjContent;
         }

@@ -28,17 +28,17 @@ namespace DaisyImlxConverter.Tests
         }
 
         [Fact]
-        public void LoadsShiftJisHtmlWithDoctypeEntitiesAndLessThanInAttribute()
+        public void LoadsShiftJisHtmlWithDoctypeEntitiesAndBracketsInAttributeAndText()
         {
             var path = Path.Combine(Books.NewFolder(), "c.html");
             File.WriteAllText(path, "<?xml version=\"1.0\" encoding=\"Shift_JIS\"?>\n"
                 + "<!DOCTYPE html PUBLIC \"-//W3C//DTD XHTML 1.0 Transitional//EN\" \"http://www.w3.org/TR/xhtml1/DTD/xhtml1-transitional.dtd\">\n"
-                + "<html><body><p title=\"a<b\">日本語&nbsp;です</p></body></html>", Encoding.GetEncoding(932));
+                + "<html><body><p title=\"a<b>c\">日本語&nbsp;です<span>1 > 0</span></p></body></html>", Encoding.GetEncoding(932));
 
             var p = Common.LoadXMLSafely(path).Descendants("p").Single();
 
-            Assert.Equal("日本語 です", p.Value);
-            Assert.Equal("a<b", (string)p.Attribute("title"));
+            Assert.Equal("日本語 です1 > 0", p.Value);
+            Assert.Equal("a<b>c", (string)p.Attribute("title"));
         }
     }
 }
