@@ -36,13 +36,15 @@ public static class XExtensions_IsHeader
 public static class XExtensions_RemoveNamespace
 {
   /// <summary>
-  /// Only element names lose their namespace. Attribute names are untouched.
+  /// Only element names lose their namespace, together with the default namespace declarations
+  /// (xmlns) that would clash with them when saved. Other attribute names are untouched.
   /// </summary>
   public static void RemoveNamespace(this XElement element)
    {
        element.Name = element.Name.LocalName;
+       element.SetAttributeValue("xmlns", null);
        foreach (XElement child in element.Descendants())
-       {    child.Name = child.Name.LocalName;}
+       {    child.Name = child.Name.LocalName; child.SetAttributeValue("xmlns", null);}
    }
 }
 

@@ -43,6 +43,7 @@ namespace DaisyImlxConverter.Tests
         [InlineData("<p><ruby>漢<rp>(</rp><rt>かん</rt><rp>)</rp></ruby></p>", "<p><ruby>漢<rt>かん</rt></ruby></p>")]
         [InlineData("<p><math xmlns=\"http://www.w3.org/1998/Math/MathML\" display=\"block\"><mstyle><mi>x</mi></mstyle></math></p>", "<p><math x-id=\"1\"><mi>x</mi></math></p>")]
         [InlineData("<h1 id=\"h\">見出し</h1>", "<p><span yomi=\"%a{a.mp3;0;1}\">見出し</span></p>")]
+        [InlineData("<p><span xmlns=\"http://www.w3.org/1999/xhtml\">a</span></p>", "<p><span>a</span></p>")]
         [InlineData("<p class=\"x\"><a href=\"x.html\">リンク</a></p>", "<p x-no-span=\"true\">リンク</p>")]
         [InlineData("<p><span><a href=\"x.html\">リンク</a></span></p>", "<p><span>リンク</span></p>")]
         public void ConvertsParagraphMarkup(string raw, string expected)
