@@ -47,8 +47,8 @@ namespace DaisyImlxConverter.Tests
         public void ContentFilesThatDifferInOneImageBecomeOneAnimation()
         {
             var book = Books.Daisy(
-                (1, "絵", "<h1 id=\"h\">絵</h1><p><span id=\"f\"><img src=\"a.png\" alt=\"\"/></span></p>"),
-                (1, "絵", "<h1 id=\"h\">絵</h1><p><span id=\"f\"><img src=\"b.png\" alt=\"\"/></span></p>"));
+                (1, "絵", "<h1 id=\"h\">絵</h1><p><span style=\"display:none\">隠す</span><span id=\"f\"><img src=\"a.png\" alt=\"\"/></span></p>"),
+                (1, "絵", "<h1 id=\"h\">絵</h1><p><span style=\"display:none\">隠す</span><span id=\"f\"><img src=\"b.png\" alt=\"\"/></span></p>"));
             File.WriteAllBytes(Path.Combine(book, "a.png"), Png);
             File.WriteAllBytes(Path.Combine(book, "b.png"), new byte[] { 7 });
             var output = Path.Combine(book, "out.imlx");
