@@ -198,14 +198,22 @@ namespace DaisyImlxConverter
                         var pp = new XElement("p", td.Nodes());
 
                         // Only a single trailing br is removed, either bare or as the sole child
-                        // of the last span, so the cell does not end with an empty line.
+                        // element of the last span, so the cell does not end with an empty line; a
+                        // span that also holds text keeps it.
                         var lastElement = pp.Elements().LastOrDefault();
                         if (lastElement != null && lastElement.Name.LocalName == "br")
                         {
                             lastElement.Remove();
                         } else if (lastElement != null && lastElement.Name.LocalName == "span" && lastElement.Elements().Count() == 1 && lastElement.Elements().First().Name.LocalName == "br")
                         {
-                            lastElement.Remove();
+                            if (lastElement.Value == "")
+                            {
+                                lastElement.Remove();
+                            }
+                            else
+                            {
+                                lastElement.Elements().First().Remove();
+                            }
                         }
 
                         cell.Add(pp);

@@ -57,7 +57,7 @@ namespace DaisyImlxConverter.Tests
         public void ConvertsTableWithReadingDirectionAndAlignment(string[] readingOrder, string direction)
         {
             var raw = XElement.Parse("<p><table><colgroup/><tr><td><span id=\"a\">1</span></td><td style=\"text-align:right\"><span id=\"b\">2</span></td></tr>"
-                + "<tr><td align=\"center\" valign=\"top\"><span id=\"c\">3</span><br/></td><td><span id=\"d\">4</span></td></tr></table></p>");
+                + "<tr><td align=\"center\" valign=\"top\"><span id=\"c\">3</span><br/></td><td><span id=\"d\">4<br/></span></td></tr></table></p>");
 
             var table = Convert(raw, Smil(readingOrder)).Element("table");
 
@@ -66,7 +66,8 @@ namespace DaisyImlxConverter.Tests
             var cells = table.Elements("cell").ToList();
             Assert.Equal(new[] { "left", "right", "center", "left" }, cells.Select(c => (string)c.Attribute("horz_align")));
             Assert.Equal("top", (string)cells[2].Attribute("vert_align"));
-            Assert.Empty(cells[2].Descendants("br"));
+            Assert.Empty(table.Descendants("br"));
+            Assert.Equal("4", cells[3].Value);
         }
 
         [Fact]
