@@ -73,7 +73,7 @@ namespace DaisyImlxConverter
             var figures = rp.DescendantsAndSelf().Where(tag => tag.Name.LocalName == "figure").ToList();
             foreach (var fig in figures)
             {
-                var figcaptions = fig.Elements().Where(tag => tag.Name.LocalName == "figcaption");
+                var figcaptions = fig.Elements().Where(tag => tag.Name.LocalName == "figcaption").ToList();
                 foreach (var figcap in figcaptions)
                 {
                     figcap.ReplaceWith(figcap.Nodes());
@@ -81,13 +81,12 @@ namespace DaisyImlxConverter
                 if (fig.Parent == null)
                 {
                     // When the root itself is the figure it has no parent to replace into, so the
-                    // root is rebuilt as a p from its child elements; text nodes directly under
-                    // the figure are lost.
-                    rp = new XElement("p", fig.Elements());
+                    // root is rebuilt as a p from its child nodes, caption text included.
+                    rp = new XElement("p", fig.Nodes());
                 }
                 else
                 {
-                    fig.ReplaceWith(fig.Elements());
+                    fig.ReplaceWith(fig.Nodes());
                 }
 
             }
@@ -651,7 +650,7 @@ namespace DaisyImlxConverter
                     layer.SetAttributeValue("height", layerItemHeight);
                     layer.SetAttributeValue("border", margin);
                     layer.SetAttributeValue("read_text", "Audio Clip");
-                    layer.SetAttributeValue("read_iml", $"<p><span yomi=\"{read}\">Audio Clip</span></p>");
+                    layer.SetAttributeValue("read_iml", $"<p><span yomi=\"{System.Security.SecurityElement.Escape(read)}\">Audio Clip</span></p>");
                     
                     layeredImg.Add(layer);
                 }
