@@ -12,7 +12,7 @@ namespace DaisyImlxConverter
         public Container container;
         /// <summary>
         /// Appends every manifest child to container.manifest, so calling this twice duplicates
-        /// entries. If several items have properties="nav", the last one wins.
+        /// entries. If several items have "nav" among their properties, the last one wins.
         /// </summary>
         public void parseManifest()
         {
@@ -26,7 +26,7 @@ namespace DaisyImlxConverter
                 {
                     
                       container.manifest.Add(child);
-                      if( (string)child.Attribute("properties")=="nav")
+                      if( ((string)child.Attribute("properties") ?? "").Split(' ').Contains("nav"))
                       {
                          container.navigationItem=child;
                          var navigationHref=(string)child.Attribute("href");

@@ -91,7 +91,7 @@ namespace DaisyImlxConverter.Tests
             Write(folder, "mimetype", "application/epub+zip");
             Write(folder, "META-INF/container.xml", "<container xmlns=\"urn:oasis:names:tc:opendocument:xmlns:container\"><rootfiles><rootfile full-path=\"OEBPS/package.opf\"/></rootfiles></container>");
             Write(folder, "OEBPS/package.opf", "<package xmlns=\"http://www.idpf.org/2007/opf\"><manifest>"
-                + "<item href=\"nav.xhtml\" media-type=\"application/xhtml+xml\" properties=\"nav\"/>"
+                + "<item href=\"nav.xhtml\" media-type=\"application/xhtml+xml\" properties=\"nav scripted\"/>"
                 + "<item href=\"ch1.xhtml\" media-type=\"application/xhtml+xml\"/><item href=\"ch2.xhtml\" media-type=\"application/xhtml+xml\"/>"
                 + "<item href=\"mo1.smil\" media-type=\"application/smil+xml\"/><item href=\"mo2.smil\" media-type=\"application/smil+xml\"/>"
                 + "<item href=\"audio/a.mp3\" media-type=\"audio/mpeg\"/></manifest></package>");
