@@ -87,13 +87,17 @@ namespace DaisyImlxConverter
                 data = data.Replace("&amp;", "&");
                 var mpath = Path.GetTempFileName();
                 File.WriteAllText(mpath, data);
-                ExtraMath2Mblock.execute(mpath);
+                try
                 {
+                    ExtraMath2Mblock.execute(mpath);
                     // The converter is expected to rewrite the temp file in place; it is deleted
-                    // once it has been read.
+                    // once it has been read, or when the conversion fails.
                     var result = XDocument.Load(mpath);
-                    File.Delete(mpath);
                     return result;
+                }
+                finally
+                {
+                    File.Delete(mpath);
                 }
             }
         }

@@ -118,11 +118,15 @@ namespace DaisyImlxConverter
             p.StartInfo.UseShellExecute = false;
             p.Start();
 
+            // Both pipes are read while the child runs, or a child that fills one of them waits
+            // forever for it to be read.
+            var errors = p.StandardError.ReadToEndAsync();
+            String outputs = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
 
-            String outputs = p.StandardOutput.ReadToEnd();
             Logger.LogP(outputs);
-            Logger.Log(p.StandardError.ReadToEnd());
+            Logger.Log(errors.Result);
+            p.Dispose();
         }
     }
 }
