@@ -7,7 +7,7 @@ namespace DaisyImlxConverter
     using System.Linq;
     using System.Xml.Linq;
 
-    public static class EXCSSExtensions
+    public static class ExCSSExtensions
     {
         public static string GetPropertyValue(this IStyleRule rule, string name)
             => rule.Style.GetPropertyValue(name);
