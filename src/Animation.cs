@@ -4,8 +4,8 @@ using System.Linq;
 namespace DaisyImlxConverter
 {
     /// <summary>
-    /// Frames stay in the order their files were grouped. sourtedFrames returns this same list,
-    /// unsorted and not copied.
+    /// Frames stay in the order their files were grouped, which is the order the SMIL files read
+    /// them in. sortedFrames returns this same list, not copied.
     /// </summary>
     public class Animation
     {
@@ -25,7 +25,7 @@ namespace DaisyImlxConverter
             return frames.Select(frame=>frame.sourceFilePath).ToList<string>();
         }
         
-        public List<AnimationFrame> sourtedFrames()
+        public List<AnimationFrame> sortedFrames()
         {
             return frames;
         }

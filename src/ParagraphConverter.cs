@@ -520,7 +520,7 @@ namespace DaisyImlxConverter
                 });
                 if (anim != null)
                 {
-                    var frames = anim.sourtedFrames();
+                    var frames = anim.sortedFrames();
                     var first = frames.First();
                     var xdoc = first.image.getConvertedTag();
                     // x-anime marks generated frames so convertImage leaves them alone;
