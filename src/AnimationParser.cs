@@ -14,7 +14,7 @@ namespace DaisyImlxConverter
         /// </summary>
         public List<Animation> Parse(Container container)
         {
-            var contentFilePaths =  container.smileFiles.SelectMany(smil=> smil.contentFiles()).Distinct().ToList<string>() ;
+            var contentFilePaths =  container.smilFiles.SelectMany(smil=> smil.contentFiles()).Distinct().ToList<string>() ;
             
             List<AnimationCandidate> animationCandidates= new List<AnimationCandidate>();
             var specifiedPaths=new List<string>();    

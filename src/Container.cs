@@ -9,7 +9,7 @@ namespace DaisyImlxConverter
 {
     /// <summary>
     /// Paths and manifest entries for one book rooted at basePath. PackageParser fills manifest and
-    /// the paragraph parsers append to smileFiles.
+    /// the paragraph parsers append to smilFiles.
     /// </summary>
     public class Container
     {
@@ -18,13 +18,13 @@ namespace DaisyImlxConverter
         public XElement navigationItem;
 
         public string navigationFilePath;
-        public List<SmilFile> smileFiles;
+        public List<SmilFile> smilFiles;
 
         public Container(string _basePath)
         {
             this.basePath = _basePath;
             manifest = new List<XElement>();
-            smileFiles = new List<SmilFile>();
+            smilFiles = new List<SmilFile>();
         }
 
         public string MimetypeFilePath()

@@ -41,7 +41,7 @@ namespace DaisyImlxConverter
             Logger.Log(" " + outputAudioPath);
             Directory.CreateDirectory(outputAudioPath);
 
-            var audioFiles = container.smileFiles.SelectMany(smilFile=> smilFile.audioFiles()).Distinct();
+            var audioFiles = container.smilFiles.SelectMany(smilFile=> smilFile.audioFiles()).Distinct();
             foreach (var audioFile in audioFiles)
             {
                 string srcPath = Path.Combine(container.basePath, audioFile);

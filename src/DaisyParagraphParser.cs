@@ -48,7 +48,7 @@ namespace DaisyImlxConverter
                 
                 // Recorded so that later EPUB paragraph lookups and animation detection can search
                 // this SMIL file.
-                container.smileFiles.Add(smil);
+                container.smilFiles.Add(smil);
             }
            
             var contentFilePath=Path.Combine(contentPath,smilTokens[0]);

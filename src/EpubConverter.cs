@@ -52,7 +52,7 @@ namespace DaisyImlxConverter
             {
                 String smilPath = Path.Combine(container.ContentBasePath(), smilFilePath);
                 SmilFile smilFile = SmilParser.ParseFile(smilPath);
-                container.smileFiles.Add(smilFile);
+                container.smilFiles.Add(smilFile);
                 hasSmilFile = true;
             }
 

@@ -173,7 +173,7 @@ namespace DaisyImlxConverter
         /// </summary>
         public static SmilFile SearchSmilFile(string spanId, Container container)
         {
-            return container.smileFiles.Where( smil=> smil.FindWithId(spanId)!=null ).FirstOrDefault();
+            return container.smilFiles.Where( smil=> smil.FindWithId(spanId)!=null ).FirstOrDefault();
         }
     }
 }

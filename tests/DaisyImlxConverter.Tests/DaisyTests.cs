@@ -101,7 +101,7 @@ namespace DaisyImlxConverter.Tests
             var paragraphs = DaisyParagraphParser.Parse(section, container);
 
             Assert.Equal(new[] { "章", "後" }, paragraphs.Select(p => p.raw.Value));
-            Assert.Single(container.smileFiles);
+            Assert.Single(container.smilFiles);
         }
 
         [Fact]
@@ -127,7 +127,7 @@ namespace DaisyImlxConverter.Tests
             var smil = new SmilFile();
             smil.Add(new SmilPar { audioFilePath = "a.mp3" });
             smil.Add(new SmilPar { audioFilePath = "../outside.mp3" });
-            container.smileFiles.Add(smil);
+            container.smilFiles.Add(smil);
 
             Converter.copyAudios(container, Path.Combine(root, "out.imlx"));
 
