@@ -38,15 +38,15 @@ namespace DaisyImlxConverter
                     }
                     catch (Exception e)
                     {
-                        XElement foo = new XElement("p");
-                        foo.SetAttributeValue("class", "convert-failed");
+                        XElement failedParagraph = new XElement("p");
+                        failedParagraph.SetAttributeValue("class", "convert-failed");
                         if (e.Message == "MmlFileNotFound")
                         {
-                            foo.Value = "(変換に失敗しました: MathML ファイルが見つからないので、数式 svg 画像が変換できませんでした)";
+                            failedParagraph.Value = "(変換に失敗しました: MathML ファイルが見つからないので、数式 svg 画像が変換できませんでした)";
                         } else {
-                            foo.Value = "(変換に失敗しました)";
+                            failedParagraph.Value = "(変換に失敗しました)";
                         }
-                        paragraph.converted = foo;
+                        paragraph.converted = failedParagraph;
 
                         Logger.Log(e.Message);
                         Logger.Log(e.StackTrace);

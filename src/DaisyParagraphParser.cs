@@ -62,7 +62,7 @@ namespace DaisyImlxConverter
 
             List<XElement> restTags= tags.Where(tag=> tag.IsHeader()||tag.Name.LocalName=="p").ToList<XElement>();
 
-            int h1_count=0;
+            int headingCount=0;
             var startParsingFlag=true;
             // If no heading or p carries the start id, parsing begins at the first tag instead of
             // returning nothing.
@@ -102,13 +102,13 @@ namespace DaisyImlxConverter
                 // Counts headings of every level, not only h1. The first heading belongs to this
                 // section.
                 if(restTag.IsHeader()){
-                    h1_count++;  
+                    headingCount++;  
                 }
                 
                 // From the second heading on, the section ends when the heading's first span id
                 // forms an href the navigation knows. For example, "a.html" and span "x" give
                 // "a.html#x". Headings without such a span are kept.
-                if(h1_count >1 && restTag.IsHeader() ){
+                if(headingCount >1 && restTag.IsHeader() ){
 
                     var span= restTag.Descendants("span").FirstOrDefault();
                     if(span!=null)

@@ -27,8 +27,8 @@ namespace DaisyImlxConverter
             var anchor=tokens.Length>1?tokens[1]:null;
             Navigation navigation;
             section.navigationRef.TryGetTarget(out navigation);
-            var nccFilePath = navigation.filepath;
-             var targetFilePath=Path.Combine(Path.GetDirectoryName(nccFilePath),filePath);
+            var navigationFilePath = navigation.filepath;
+             var targetFilePath=Path.Combine(Path.GetDirectoryName(navigationFilePath),filePath);
             XDocument contentDoc=Common.LoadXMLSafely(targetFilePath);
         
             

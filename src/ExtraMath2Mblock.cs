@@ -55,9 +55,9 @@ namespace DaisyImlxConverter
                 mathTag.SetAttributeValue("xmlns", null);
                 mathTag.Name = mathTag.Name.LocalName;
 
-                var foo = new XElement("div", new XElement(mathTag));
-                foo.SetAttributeValue("x-id", current);
-                root.Add(foo);
+                var mathWrapper = new XElement("div", new XElement(mathTag));
+                mathWrapper.SetAttributeValue("x-id", current);
+                root.Add(mathWrapper);
 
                 current += 1;
             }

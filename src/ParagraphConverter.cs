@@ -103,15 +103,15 @@ namespace DaisyImlxConverter
                     col.Remove();
                 }
                 var row_num = t.Descendants().Where(tag => tag.Name.LocalName == "tr").Count();
-                List<int> calums = new List<int>();
+                List<int> columnCounts = new List<int>();
                 foreach (var tr in t.Descendants().Where(tag => tag.Name.LocalName == "tr"))
                 {
                     var count = tr.Elements().Where(tag => tag.Name.LocalName == "td").Count();
 
-                    calums.Add(count);
+                    columnCounts.Add(count);
                 }
                 // Max throws on an empty list, so a table with no tr element stops the conversion.
-                var column_num = calums.Max();
+                var column_num = columnCounts.Max();
 
                 XElement xtable = new XElement("table");
                 xtable.SetAttributeValue("row_num",row_num);
@@ -512,8 +512,8 @@ namespace DaisyImlxConverter
                 // The paragraph-relative path of the image has its "/p/" prefix stripped and is
                 // joined to the paragraph's own path, with "/html/" made "/html[1]/", so it can be
                 // compared character for character with the xpath stored on each animation.
-                var xpathh = img.AbsoluteXPath().Replace("/p/", "");
-                var axpath = p.xpath.Replace("/html/", "/html[1]/") + "/" + xpathh;
+                var imgXpath = img.AbsoluteXPath().Replace("/p/", "");
+                var axpath = p.xpath.Replace("/html/", "/html[1]/") + "/" + imgXpath;
 
                 var anim = animations.Find(an => {
                     return an.sourceFilePaths().Contains(_p.contentFilepath) && an.xpath == axpath;
@@ -522,10 +522,10 @@ namespace DaisyImlxConverter
                 {
                     var frames = anim.sortedFrames();
                     var first = frames.First();
-                    var xdoc = first.image.getConvertedTag();
+                    var animatedImg = first.image.getConvertedTag();
                     // x-anime marks generated frames so convertImage leaves them alone;
                     // unwrapAnimationFlag removes the marker after convertImage has run.
-                    xdoc.SetAttributeValue("x-anime", true);
+                    animatedImg.SetAttributeValue("x-anime", true);
                     
                     var smEl = p.smilFile.FindWithId(first.spanId);
                     string read_text = "";
@@ -534,25 +534,25 @@ namespace DaisyImlxConverter
                         read_text = smEl.yomiString();
 
                     }
-                    xdoc.SetAttributeValue("read_text", read_text);
+                    animatedImg.SetAttributeValue("read_text", read_text);
 
                     // The first frame becomes the outer img and every later frame is nested inside
                     // it in sorted order, each with its own read_text; a frame with no matching
                     // entry in the synchronisation file gets an empty read_text.
                     foreach (var frame in frames.Skip(1))
                     {
-                        var xiconv = frame.image.getConvertedTag();
-                        xiconv.SetAttributeValue("x-anime", true);
+                        var frameImg = frame.image.getConvertedTag();
+                        frameImg.SetAttributeValue("x-anime", true);
                         var sme = p.smilFile.FindWithId(frame.spanId);
                         string rtext = "";
                         if (sme != null)
                         {
                             rtext = sme.yomiString();
                         }
-                        xiconv.SetAttributeValue("read_text", rtext);
-                        xdoc.Add(xiconv);
+                        frameImg.SetAttributeValue("read_text", rtext);
+                        animatedImg.Add(frameImg);
                     }
-                    img.ReplaceWith(xdoc);
+                    img.ReplaceWith(animatedImg);
                 }
             }
         }
@@ -574,15 +574,13 @@ namespace DaisyImlxConverter
         /// </summary>
         public static void convertLayerImage(ref XElement rp, Paragraph p, SmilFile smilFile)
         {
-            var xdoc = p.contentFilepath;
-
-            XDocument register = null;
+            XDocument contentDoc = null;
             Stylesheet sheet = null;
             List<XElement> targetImageLayers = rp.Descendants().Where(tag => tag.Name.LocalName == "span" && (string)tag.Attribute("class") == "layer_group").ToList();
             if (targetImageLayers.Count() > 0)
             {
-                register = Common.LoadXMLSafely(xdoc);
-                var styleString = register.Descendants().Where(tag => tag.Name.LocalName == "style").FirstOrDefault().Value;
+                contentDoc = Common.LoadXMLSafely(p.contentFilepath);
+                var styleString = contentDoc.Descendants().Where(tag => tag.Name.LocalName == "style").FirstOrDefault().Value;
                 var parser = new ExCSS.StylesheetParser();
                 sheet = parser.Parse(styleString);
             }

@@ -31,8 +31,8 @@ namespace DaisyImlxConverter
 
             if (clockedArray.Count() > 2)
             {
-                var minHourSec = clockedArray[2];
-                sec += double.Parse(minHourSec, CultureInfo.InvariantCulture) * 3600;
+                var hourStr = clockedArray[2];
+                sec += double.Parse(hourStr, CultureInfo.InvariantCulture) * 3600;
             }
 
             return sec;
