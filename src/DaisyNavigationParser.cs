@@ -44,9 +44,8 @@ namespace DaisyImlxConverter
             return navigation;
         } 
 
-        public Section parse(List<XElement> headers, int _current, int depth = 1)
+        public Section parse(List<XElement> headers, int current, int depth = 1)
         {
-            int current = _current;
             XElement thisHeader = headers[current];
             Section section = new Section();
             section.raw = thisHeader;

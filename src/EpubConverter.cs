@@ -12,10 +12,8 @@ namespace DaisyImlxConverter
 {
     public class EpubConverter
     {
-        public static Boolean Convert(String _inputPath, String outputPath)
+        public static Boolean Convert(String inputPath, String outputPath)
         {
-            String inputPath = _inputPath;
-
             if (Path.GetExtension(inputPath) == ".epub")
             {
                 Logger.LogP("extract epub file");

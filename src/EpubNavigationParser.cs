@@ -17,8 +17,7 @@ namespace DaisyImlxConverter
 
 		public Navigation Parse()
         {
-			Navigation nav = parse(this.target.navigationFilePath);
-			return nav;
+			return parse(this.target.navigationFilePath);
 		}
 
 		public Navigation parse(string navPath)

@@ -58,8 +58,7 @@ namespace DaisyImlxConverter
                 if(topHeaderTag==null)
                 {
                 Logger.LogP("section " + section.title + " not found on document");
-                var res= new List<Paragraph>();
-                return res;
+                return new List<Paragraph>();
                 }
                
 
@@ -92,8 +91,7 @@ namespace DaisyImlxConverter
                 {
                        
                     Logger.LogP("section " + section.title + " not found on document");
-                    var res= new List<Paragraph>();
-                    return res;
+                    return new List<Paragraph>();
                 }
 
                 // When the anchor sat inside a heading, climb to the heading itself.

@@ -46,8 +46,6 @@ namespace DaisyImlxConverter
             XElement root = new XElement("droot");
             doc.Add(root);
 
-            root = doc.Root;
-
             int current = 1;
             foreach (var mathTag in flat.Where(tag => tag.Name.LocalName == "math"))
             {

@@ -47,8 +47,6 @@ namespace DaisyImlxConverter
         {
             XElement imgTag = new XElement("img", GetBase64());
             imgTag.SetAttributeValue("filename", filename);
-            var width = rawTag.Attribute("width");
-            var height = rawTag.Attribute("height");
             if (rawTag.Attribute("read_text") != null)
             {
                 imgTag.SetAttributeValue("read_text", (String)rawTag.Attribute("read_text"));

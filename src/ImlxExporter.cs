@@ -13,22 +13,18 @@ namespace DaisyImlxConverter
 
 		public string getResourceTextFile(string filename)
 		{
-			string result = string.Empty;
 			using (Stream stream = this.GetType().Assembly.
 							   GetManifestResourceStream("DaisyImlxConverter.Output." + filename))
 			using (StreamReader sr = new StreamReader(stream))
 			{
-				result = sr.ReadToEnd();
+				return sr.ReadToEnd();
 			}
-
-			return result;
 		}
 
 
 		public XDocument Convert()
 		{
-			XDocument output = convert(content.navigation);
-			return output;
+			return convert(content.navigation);
         }
 
 		public XDocument convert(Navigation navigation)
@@ -76,8 +72,7 @@ namespace DaisyImlxConverter
 			XmlWriterSettings settings = new XmlWriterSettings();
 			settings.Indent = false;
 
-			XmlWriter writer = XmlWriter.Create(outputPath, settings);
-			return writer;
+			return XmlWriter.Create(outputPath, settings);
 		}
 
 		public XmlWriter DebugWriter(String outputPath)
@@ -85,8 +80,7 @@ namespace DaisyImlxConverter
 			XmlWriterSettings settings = new XmlWriterSettings();
 			settings.Indent = true;
 
-			XmlWriter writer = XmlWriter.Create(outputPath, settings);
-			return writer;
+			return XmlWriter.Create(outputPath, settings);
         }
 	}
 }

@@ -39,7 +39,7 @@ options:
 
 		public static string versionString()
 		{
-			return string.Format("DaisyImlxConverter, Version 1.1.0.0");
+			return "DaisyImlxConverter, Version 1.1.0.0";
 		}
 
 		public static void showVersion()
@@ -47,15 +47,14 @@ options:
 			Console.WriteLine(versionString());
 		}
 
-		public static System.String estimateOutputPath(System.String input)
+		public static string estimateOutputPath(string input)
 		{
-			System.String outputPath = Path.ChangeExtension(input, ".imlx");
-			return outputPath;
+			return Path.ChangeExtension(input, ".imlx");
 		}
 
-		public static void setupLogger(System.String output)
+		public static void setupLogger(string output)
 		{
-			System.String logfilePath = Path.ChangeExtension(output, ".log");
+			string logfilePath = Path.ChangeExtension(output, ".log");
 			// File.Delete does nothing when the file is absent, so each run starts with an empty
 			// log.
 			File.Delete(logfilePath);
@@ -65,8 +64,8 @@ options:
 		public static int Main(string[] args)
 		{
 			showVersion();
-			System.String inputPath = "";
-			System.String outputPath = "";
+			string inputPath = "";
+			string outputPath = "";
 
 			List<string> alist = new List<string>(args);
 			

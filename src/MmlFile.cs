@@ -92,8 +92,7 @@ namespace DaisyImlxConverter
                     ExtraMath2Mblock.execute(mpath);
                     // The converter is expected to rewrite the temp file in place; it is deleted
                     // once it has been read, or when the conversion fails.
-                    var result = XDocument.Load(mpath);
-                    return result;
+                    return XDocument.Load(mpath);
                 }
                 finally
                 {
