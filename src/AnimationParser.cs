@@ -17,42 +17,42 @@ namespace DaisyImlxConverter
             var contentFilePaths =  container.smilFiles.SelectMany(smil=> smil.contentFiles()).Distinct().ToList<string>() ;
             
             List<AnimationCandidate> animationCandidates= new List<AnimationCandidate>();
-            var specifiedPaths=new List<string>();    
+            var claimedPaths=new List<string>();    
             for(var j=0;j<contentFilePaths.Count;j++)
             {
                 // Content paths are joined to basePath with '/'.
                 var preFilePath=container.basePath+"/"+contentFilePaths[j];
                 
-                if(specifiedPaths.Contains(preFilePath) ){ 
+                if(claimedPaths.Contains(preFilePath) ){ 
                     continue;}
                 
-                var c1=new AnimationCandidate();
+                var candidate=new AnimationCandidate();
 
                 
-                c1.filePaths.Add(preFilePath);
+                candidate.filePaths.Add(preFilePath);
 
                 for(var i=j+1;i<contentFilePaths.Count;i++)
                 {
                     var subFilePath=container.basePath+"/"+contentFilePaths[i];
-                    if(specifiedPaths.Contains(subFilePath)){
+                    if(claimedPaths.Contains(subFilePath)){
                         continue;}
                     var xpath=AnimationDetector.Detect(preFilePath,subFilePath);
                     
                     if( xpath !=null    ){
-                        c1.filePaths.Add(subFilePath);
-                        c1.xpath=xpath;
+                        candidate.filePaths.Add(subFilePath);
+                        candidate.xpath=xpath;
 
                         // Claimed files are skipped later, both as group starts and as comparison
                         // targets.
-                        specifiedPaths.Add(subFilePath);
+                        claimedPaths.Add(subFilePath);
 
                     }
                 }
                 // The first file is claimed only when at least one other file matched. A lone file
                 // forms no group.
-                if(c1.filePaths.Count>1){
-                    animationCandidates.Add(c1);
-                    specifiedPaths.Add(preFilePath);
+                if(candidate.filePaths.Count>1){
+                    animationCandidates.Add(candidate);
+                    claimedPaths.Add(preFilePath);
 
                 }
             
