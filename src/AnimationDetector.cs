@@ -25,19 +25,8 @@ namespace DaisyImlxConverter
             var d1=Common.LoadXMLSafely(d1Path);
             var d2=Common.LoadXMLSafely(d2Path);
             
-            // ToList takes a snapshot, because removing nodes while lazily enumerating Descendants
-            // can skip elements.
-            var invisibles=  d1.Descendants().Where(el=> el.Name.LocalName=="span" && el.StyleProperty("display")=="none").ToList<XElement>();
-            foreach(var invisible in invisibles)
-            {
-                invisible.Remove();
-            }
-
-             invisibles=  d2.Descendants().Where(el=> el.Name.LocalName=="span" && el.StyleProperty("display")=="none").ToList<XElement>();
-            foreach(var invisible in invisibles)
-            {
-                invisible.Remove();
-            }
+            RemoveHiddenSpans(d1);
+            RemoveHiddenSpans(d2);
              
             var res= Detect(ref d1,ref d2);
             d1=null;
@@ -46,6 +35,21 @@ namespace DaisyImlxConverter
             Console.WriteLine("d2: "+d2Path);
             Console.WriteLine("res: "+res);
             return res;
+        }
+
+        /// <summary>
+        /// Removes the spans styled display:none. AnimationParser removes them too, so the XPath
+        /// found here selects the same img in each frame's file.
+        /// </summary>
+        public static void RemoveHiddenSpans(XDocument doc)
+        {
+            // ToList takes a snapshot, because removing nodes while lazily enumerating Descendants
+            // can skip elements.
+            var invisibles=  doc.Descendants().Where(el=> el.Name.LocalName=="span" && el.StyleProperty("display")=="none").ToList<XElement>();
+            foreach(var invisible in invisibles)
+            {
+                invisible.Remove();
+            }
         }
 
         /// <summary>

@@ -74,10 +74,7 @@ namespace DaisyImlxConverter
                     // The XPath has local names only, so an XHTML namespace is dropped first.
                     doc.Root.RemoveNamespace();
                     // The XPath was found with the hidden spans removed, so they are removed here too.
-                    foreach(var invisible in doc.Descendants().Where(el=> el.Name.LocalName=="span" && el.StyleProperty("display")=="none").ToList())
-                    {
-                        invisible.Remove();
-                    }
+                    AnimationDetector.RemoveHiddenSpans(doc);
                     var imgTag= doc.XPathSelectElement(candidate.xpath) ;
                     
                     var img= new Image(imgTag);
