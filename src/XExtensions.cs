@@ -41,9 +41,7 @@ public static class XExtensions_RemoveNamespace
   /// </summary>
   public static void RemoveNamespace(this XElement element)
    {
-       element.Name = element.Name.LocalName;
-       element.SetAttributeValue("xmlns", null);
-       foreach (XElement child in element.Descendants())
+       foreach (XElement child in element.DescendantsAndSelf())
        {    child.Name = child.Name.LocalName; child.SetAttributeValue("xmlns", null);}
    }
 }
