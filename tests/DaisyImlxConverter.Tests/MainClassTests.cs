@@ -55,8 +55,7 @@ namespace DaisyImlxConverter.Tests
         [Fact]
         public void UnknownInputReturnsOne()
         {
-            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-            Assert.Equal(1, Program.Run(out var output, folder));
+            Assert.Equal(1, Program.Run(out var output, Books.NewFolder()));
             Assert.Contains("file type unknown", output);
         }
     }
